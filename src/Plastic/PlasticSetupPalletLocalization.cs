@@ -79,8 +79,8 @@ namespace SMS_PalletsDisplay.Plastic
             
             DisplaySO satchelSO = ScriptableObject.CreateInstance<DisplaySO>();
             satchelSO.ID = PlasticHelper.FurnitureID;
-            // The cost comes from the plugin's configuration entry.
-            satchelSO.Cost = Plugin.Instance.Cost.Value;
+            // The cost comes from the plugin's plastic pallet configuration entry.
+            satchelSO.Cost = Plugin.Instance.CostPlastic.Value;
             satchelSO.BoxSize = BoxSize.LShapeWings;
             satchelSO.DisplayType = (DisplayType)FurnitureID;
             satchelSO.FurniturePrefab = PlasticHelper.PalletPrefab;

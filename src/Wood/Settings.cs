@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using SMS_PalletsDisplay.Wood.Utill;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -3,7 +3,6 @@ using MyBox;
 using System.IO;
 using System;
 using UnityEngine;
-using SMS_PalletsDisplay.Plastic.Utill;
 using System.Linq;
 using System.Reflection;
 using SMS_PalletsDisplay.Plastic;

@@ -1,7 +1,6 @@
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using SMS_PalletsDisplay.Plastic;
-using SMS_PalletsDisplay.Plastic.Utill;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,0 +1,38 @@
+// The start: plays the host's part. It loads the plug-in into a game folder as the loader does,
+// loads "Main Scene", buys a wood and a plastic pallet, and prints what it did.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using MyBox;
+using SMS_PalletsDisplay;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+if (args.Length < 1)
+{
+    Console.WriteLine("usage: dotnet run --project example -- <game folder>");
+    return 1;
+}
+
+Paths.GameRootPath = Path.GetFullPath(args[0]);
+Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+var plugin = (Plugin)Chainloader.PluginInfos["Pallets_Display"].Instance;
+SceneManager.LoadScene("Main Scene");
+Engine.Frame();
+
+Console.WriteLine("Furniture registered:");
+foreach (var furniture in Singleton<IDManager>.Instance.Furnitures)
+    Console.WriteLine($"  {furniture.ID} {furniture.name}: costs {furniture.Cost}");
+
+var money = Singleton<MoneyManager>.Instance;
+Console.WriteLine($"Money before: {money.Money}");
+var wood = GameHost.BuyFurniture(1337);
+Console.WriteLine($"Bought the wood pallet '{wood.name}', money now {money.Money}");
+var plastic = GameHost.BuyFurniture(1338);
+Console.WriteLine($"Bought the plastic pallet '{plastic.name}', money now {money.Money}");
+Console.WriteLine($"Money after: {money.Money}");
+
+Console.WriteLine($"Config file: {plugin.Config.ConfigFilePath}");
+Console.WriteLine($"Default items: {Path.Combine(plugin.ItemsPath.Value, "defultitems.json")}");
+return 0;
