@@ -6,6 +6,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using MyBox;
 using SMS_PalletsDisplay;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -32,6 +33,18 @@ Console.WriteLine($"Bought the wood pallet '{wood.name}', money now {money.Money
 var plastic = GameHost.BuyFurniture(1338);
 Console.WriteLine($"Bought the plastic pallet '{plastic.name}', money now {money.Money}");
 Console.WriteLine($"Money after: {money.Money}");
+
+// Stock products from a box onto each pallet.
+foreach (var (pallet, productID, count) in new[] { (wood, 75, 12), (plastic, 57, 31) })
+{
+    var slot = pallet.GetComponentInChildren<DisplaySlot>();
+    var player = GameHost.HoldBox(productID, 40);
+    player.CurrentDisplaySlot = slot;
+    for (int i = 0; i < count; i++)
+        player.PlaceProductToDisplay();
+    var label = slot.transform.Find("Label/UI/Quantity").GetComponent<TMP_Text>();
+    Console.WriteLine($"Stocked product {productID} on the {(pallet == wood ? "wood" : "plastic")} pallet: count {slot.ProductCount}, label text '{label.text}', separators {slot.transform.Find("Separators").childCount - 1}");
+}
 
 Console.WriteLine($"Config file: {plugin.Config.ConfigFilePath}");
 Console.WriteLine($"Default items: {Path.Combine(plugin.ItemsPath.Value, "defultitems.json")}");
