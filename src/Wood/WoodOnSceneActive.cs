@@ -58,6 +58,7 @@ namespace SMS_PalletsDisplay.Wood
                 {
                     Plugin.Logger.LogInfo("Found EmployeeTrainingProgram");
                     Harmony.CreateAndPatchAll(typeof(ETPPatch), "SMS_PalletsDisplay");
+                    EmployeeTraining.api.DisplayModApi.RegisterHandler(new ETPPatch.CustomDisplayHandler());
                     Plugin.Logger.LogInfo("Patched EmployeeTrainingProgram");
                 }
                 // Pallet products are initialized here only when MoreProducts is not loaded.
