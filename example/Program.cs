@@ -46,6 +46,20 @@ foreach (var (pallet, productID, count) in new[] { (wood, 75, 12), (plastic, 57,
     Console.WriteLine($"Stocked product {productID} on the {(pallet == wood ? "wood" : "plastic")} pallet: count {slot.ProductCount}, label text '{label.text}', separators {slot.transform.Find("Separators").childCount - 1}");
 }
 
+// Hold the reload key for a frame, then run frames until the reload is over.
+Console.WriteLine($"Money before the reload: {money.Money}");
+Input.HeldKeys.Add(plugin.ReloadItems.Value.MainKey);
+Engine.Frame();
+Input.HeldKeys.Clear();
+Console.WriteLine($"Reloading: {plugin.isWoodReloading}, restockers at work: {Singleton<EmployeeManager>.Instance.m_ActiveRestockers.Count}");
+Engine.RunUntil(() => !plugin.isWoodReloading, 30);
+foreach (var (pallet, kind) in new[] { (wood, "wood"), (plastic, "plastic") })
+{
+    var slot = pallet.GetComponentInChildren<DisplaySlot>();
+    Console.WriteLine($"After the reload, the {kind} pallet holds {slot.ProductCount} of product {slot.ProductID}");
+}
+Console.WriteLine($"Money after the reload: {money.Money}, restockers at work: {Singleton<EmployeeManager>.Instance.m_ActiveRestockers.Count}");
+
 Console.WriteLine($"Config file: {plugin.Config.ConfigFilePath}");
 Console.WriteLine($"Default items: {Path.Combine(plugin.ItemsPath.Value, "defultitems.json")}");
 return 0;

@@ -544,9 +544,9 @@ namespace SMS_PalletsDisplay
         }
         private void PlasticAddToRefundList(List<PlasticRefundEntry> refundList, int productID, int count, float price, DisplaySlot displaySlot)
         {
-            // An entry is added only when the display's furniture ID equals Helper.FurnitureID.
-            // Otherwise the call does nothing.
-            if (displaySlot.Display.Data.FurnitureID != Helper.FurnitureID)
+            // An entry is added only when the display's furniture ID equals PlasticHelper.FurnitureID,
+            // the plastic pallet's. Otherwise the call does nothing.
+            if (displaySlot.Display.Data.FurnitureID != PlasticHelper.FurnitureID)
                 return;
 
             // Entries are merged per product ID. A merged entry keeps the price from its first

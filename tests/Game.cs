@@ -77,6 +77,5 @@ namespace PalletsDisplay.Tests
             return output.ToString();
         }
 
-        public static int Count(string text, string part) => text.Split(part).Length - 1;
     }
 }
