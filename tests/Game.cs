@@ -21,6 +21,13 @@ namespace PalletsDisplay.Tests
 
         public static string ConfigPath(string folder) => Path.Combine(folder, "BepInEx", "config", "Pallets_Display.cfg");
 
+        /// <summary>Changes one entry of the plug-in's config file, as a player would between starts.</summary>
+        public static void EditConfig(string folder, string entry, string value)
+        {
+            var path = ConfigPath(folder);
+            File.WriteAllLines(path, File.ReadAllLines(path).Select(line => line.StartsWith(entry + " = ") ? entry + " = " + value : line));
+        }
+
         public static string ItemsPath(string folder) => Path.Combine(folder, "BepInEx", "config", "Pallet Items");
 
         /// <summary>Loads the plug-in into the folder; the other plug-ins named are listed as loaded.</summary>

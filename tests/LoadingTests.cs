@@ -44,8 +44,7 @@ namespace PalletsDisplay.Tests
         {
             var folder = Game.NewFolder();
             Game.Start(folder);
-            var path = Game.ConfigPath(folder);
-            File.WriteAllText(path, File.ReadAllText(path).Replace("Wood Pallet = 125", "Wood Pallet = 200"));
+            Game.EditConfig(folder, "Wood Pallet", "200");
 
             var plugin = Game.Start(folder);
 
@@ -60,8 +59,7 @@ namespace PalletsDisplay.Tests
             Game.Start(folder);
             Assert.Empty(Game.Console(() => Plugin.Log("quiet", "Err")));
 
-            var path = Game.ConfigPath(folder);
-            File.WriteAllText(path, File.ReadAllText(path).Replace("Enable Debug Logs = false", "Enable Debug Logs = true"));
+            Game.EditConfig(folder, "Enable Debug Logs", "true");
             Game.Start(folder);
 
             Assert.Equal("[Error  :Pallets Display] broken", Game.Console(() => Plugin.Log("broken", "Err")).Trim());
@@ -74,8 +72,7 @@ namespace PalletsDisplay.Tests
         {
             var folder = Game.NewFolder();
             Game.Start(folder);
-            var path = Game.ConfigPath(folder);
-            File.WriteAllText(path, File.ReadAllText(path).Replace("Plastic Pallet = 125", "Plastic Pallet = 80"));
+            Game.EditConfig(folder, "Plastic Pallet", "80");
             Game.Start(folder);
 
             SceneManager.LoadScene("Main Scene");

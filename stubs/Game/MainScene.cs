@@ -41,7 +41,7 @@ public static class MainScene
         foreach (var item in s_Catalogue)
         {
             var product = ScriptableObject.CreateInstance<ProductSO>();
-            product.name = product.ProductName = item.Name;
+            product.name = item.Name;
             product.ID = item.ID;
             product.ProductDisplayType = item.Type;
             product.Price = item.Price;

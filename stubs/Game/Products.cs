@@ -56,7 +56,6 @@ public class Product : MonoBehaviour
 public class ProductSO : ScriptableObject
 {
     public int ID;
-    public string ProductName;
     public DisplayType ProductDisplayType;
     public GridLayout3D.GridLayout GridLayoutInStorage;
     public Product ProductPrefab;

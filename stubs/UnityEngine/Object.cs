@@ -164,8 +164,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         /// <summary>This object first, then its parents.</summary>

@@ -96,9 +96,7 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceOverlay
     }
 
     public class Canvas : Behaviour
@@ -108,9 +106,7 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft,
-        MiddleCenter,
-        LowerRight
+        MiddleCenter
     }
 
     public enum KeyCode
@@ -137,7 +133,7 @@ namespace UnityEngine
     {
         private static readonly string[] s_Layers =
         {
-            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Interactable", "Box Interaction", "Player", "Floor"
+            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Interactable", "Box Interaction"
         };
 
         /// <summary>-1 for an unknown name.</summary>
