@@ -235,9 +235,9 @@ namespace SMS_PalletsDisplay
                     {
                         Helper.Log($"Step 2: Iterating, itemCount = {itemCount}", "Msg");
 
-                        // Separators are handled before each spawn, using the index the item is
-                        // about to take.
-                        Helper.HandleSeparators(palletProduct, __instance, itemCount);
+                        // Separators are handled before each spawn, using the count once this
+                        // item is added, as AddProduct does.
+                        Helper.HandleSeparators(palletProduct, __instance, itemCount + 1);
                         Helper.Log($"Step 3: Handled separators for itemCount = {itemCount}", "Msg");
 
                         // The item is spawned as a child of the slot, so the local position,

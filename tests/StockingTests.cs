@@ -143,6 +143,18 @@ namespace PalletsDisplay.Tests
             notOnPallets.Initialize();
             var storage = Singleton<IDManager>.Instance.ProductSO(400).GridLayoutInStorage;
             Assert.Equal(ItemPosition.GetPosition(storage, 2), notOnPallets.m_Products[2].transform.localPosition);
+
+            // A top layer holding one product has its separator, as when stocked from a box.
+            foreach (var furnitureID in new[] { 1337, 1338 })
+            {
+                var saved = Game.Slot(GameHost.BuyFurniture(furnitureID));
+                saved.Data = new ItemQuantity { Products = { [57] = 61 } };
+                saved.Initialize();
+                var stocked = Game.Slot(GameHost.BuyFurniture(furnitureID));
+                Game.Stock(stocked, 57, 61);
+                Assert.Equal(3, stocked.transform.Find("Separators").childCount);
+                Assert.Equal(3, saved.transform.Find("Separators").childCount);
+            }
         }
 
         [Fact]
