@@ -36,6 +36,7 @@ namespace PalletsDisplay.Tests
             var money = Singleton<MoneyManager>.Instance;
             var moneyBefore = money.Money;
             var restockers = Singleton<EmployeeManager>.Instance.m_ActiveRestockers;
+            Assert.True(restockers[0].IsDisplaySlotAvailableToRestock(kept));
 
             Input.HeldKeys.Add(KeyCode.F3);
             Engine.Frame();
@@ -57,6 +58,9 @@ namespace PalletsDisplay.Tests
             Assert.Equal(5, shrunk.m_Products.Count);
             Assert.Equal(moneyBefore + 4 * 14f + 7 * 6f, money.Money);
             Assert.Equal(new[] { 1, 2 }, restockers.Select(r => r.m_RestockerID).OrderBy(i => i));
+            // The claim of a fired restocker passes to a rehired one.
+            Assert.True(restockers[1].IsDisplaySlotAvailableToRestock(kept));
+            Assert.False(restockers[0].IsDisplaySlotAvailableToRestock(kept));
             Assert.False(Plugin.Popup.activeSelf);
         }
     }

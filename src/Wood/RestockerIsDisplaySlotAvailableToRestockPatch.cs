@@ -13,8 +13,9 @@ namespace SMS_PalletsDisplay.Wood
     public static class RestockerIsDisplaySlotAvailableToRestockPatch
     {
         /// <summary>
-        /// Maps a pallet product ID to the restocker that claimed it. All restockers share it, and
-        /// an entry is removed only when its own restocker finds the product full.
+        /// Maps a pallet product ID to the restocker that claimed it. All restockers share it. An
+        /// entry is removed when its own restocker finds the product full, and taken over when its
+        /// restocker no longer exists (a fired restocker is destroyed).
         /// </summary>
         private static readonly Dictionary<int, Restocker> _restockingProducts = new Dictionary<int, Restocker>();
 
@@ -81,11 +82,11 @@ namespace SMS_PalletsDisplay.Wood
             if (needsRestock)
             {
                 int productId = pProduct.ProductSO.ID;
-                // If already assigned to a different restocker, skip this product.
-                if (_restockingProducts.ContainsKey(productId) && _restockingProducts[productId] != __instance)
+                // If already assigned to a different restocker that still exists, skip this product.
+                if (_restockingProducts.ContainsKey(productId) && _restockingProducts[productId] != __instance && _restockingProducts[productId] != null)
                 {
-                    // Another restocker holds the claim, so this one gets false until that claim
-                    // is released.
+                    // Another live restocker holds the claim, so this one gets false until that
+                    // claim is released.
                     Helper.Log("Another restocker is already working on this product.", "Msg");
                     __result = false;
                     return false;
@@ -97,8 +98,8 @@ namespace SMS_PalletsDisplay.Wood
             {
                 // If the product no longer needs restocking and it's claimed by this restocker, release it.
                 int productId = pProduct.ProductSO.ID;
-                // Only the claiming restocker can release, so a claim stays until its owner sees
-                // the product full.
+                // Only the claiming restocker releases here; a destroyed owner's claim is taken
+                // over above.
                 if (_restockingProducts.ContainsKey(productId) && _restockingProducts[productId] == __instance)
                 {
                     _restockingProducts.Remove(productId);
