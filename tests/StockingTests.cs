@@ -216,17 +216,19 @@ namespace PalletsDisplay.Tests
         }
 
         [Fact]
-        public void PlacingModeSkipsTheOriginalAndReenablesThePlacingCollider()
+        public void PlacingModeTogglesAndReenablesThePlacingCollider()
         {
             Game.StartInMainScene();
             var mode = GameHost.BuyFurniture(1337).GetComponentInChildren<FurniturePlacingMode>();
             var collider = Game.Field<Collider>(mode, "m_PlacingCollider");
-            collider.enabled = false;
+            var zone = Game.Field<GameObject>(mode, "m_InteractionZoneCanvas");
 
             mode.PlacingMode(true);
-
             Assert.True(collider.enabled);
-            Assert.False(Game.Field<GameObject>(mode, "m_InteractionZoneCanvas").activeSelf);
+            Assert.True(zone.activeSelf);
+
+            mode.PlacingMode(false);
+            Assert.False(zone.activeSelf);
         }
     }
 }

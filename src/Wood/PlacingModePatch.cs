@@ -11,9 +11,9 @@ namespace SMS_PalletsDisplay.Wood
         private static bool isPrefixCalled = false;
 
         /// <summary>
-        /// Returning false skips the original PlacingMode. Harmony still runs the Postfix, which
-        /// clears the flag, so the guard only lets a nested call made during this Prefix reach the
-        /// original.
+        /// The original PlacingMode runs once, through the nested call made here with the caller's
+        /// value; the guard lets that call reach it. Returning false then skips it for the outer
+        /// call. Harmony still runs the Postfix, which clears the flag.
         /// </summary>
         public static bool Prefix(FurniturePlacingMode __instance, bool value, Material hologramMaterial = null)
         {
@@ -25,11 +25,13 @@ namespace SMS_PalletsDisplay.Wood
             isPrefixCalled = true;
 
             Helper.Log("Force PlacingMode logic starts", "Msg");
+            bool requestedValue = value;
             value = true;
             __instance.Furniture.position = __instance.Furniture.position;
 
             MethodInfo origMethod = typeof(FurniturePlacingMode).GetMethod("PlacingMode",
-                BindingFlags.Instance | BindingFlags.NonPublic);
+                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            origMethod.Invoke(__instance, new object[] { requestedValue, hologramMaterial });
 
             
             return false; 
