@@ -1,5 +1,6 @@
 using System.Linq;
 using MyBox;
+using SMS_PalletsDisplay.Plastic;
 using SMS_PalletsDisplay.Wood;
 using TMPro;
 using UnityEngine;
@@ -79,6 +80,10 @@ namespace PalletsDisplay.Tests
         public void ASeparatorRisesUnderEachNewLayerOnWoodAndPlasticPallets()
         {
             Game.StartInMainScene();
+            // The most recently built pallets are gone before any layer fills.
+            Object.Destroy(Helper.InstantiatePallet(Vector3.zero, Quaternion.identity));
+            Object.Destroy(PlasticHelper.InstantiatePallet(Vector3.zero, Quaternion.identity));
+            Engine.Frame();
             foreach (var furnitureID in new[] { 1337, 1338 })
             {
                 var slot = Game.Slot(GameHost.BuyFurniture(furnitureID));

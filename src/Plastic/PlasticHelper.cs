@@ -101,8 +101,8 @@ namespace SMS_PalletsDisplay.Plastic
                 poleMeshRenderer.material.shader = PalletShader;
 
                 Transform separatorTransform = CurrentPallet.transform.Find("Displays/Display Slot/Separators");
-                // BaseSeparator is the template that HandleSeparators clones. It is replaced on
-                // every call, so it always points at the cube of the latest pallet.
+                // BaseSeparator is replaced on every call, so it always points at the cube of the
+                // latest pallet, which gets the cardboard material below.
                 BaseSeparator = separatorTransform?.Find("Cube")?.gameObject; 
                 if (BaseSeparator == null)
                 {
@@ -477,11 +477,13 @@ namespace SMS_PalletsDisplay.Plastic
                         // example, height 0.3, scale 1 and 2 layers give a rise of 0.6.
                         float increasedHeight = palletProduct.MeshHeight * palletProduct.GridLayoutOnPallet.scaleMultiplier * shouldStackSeparators;
 
-                        // The clone is placed relative to BaseSeparator's local position, which
-                        // comes from the most recently instantiated pallet.
-                        GameObject newSeparator = UnityEngine.GameObject.Instantiate(BaseSeparator, separatorsTransform);
+                        // The clone is placed relative to the local position of the cube of
+                        // PalletPrefab, which lasts as long as the scene and which every bought
+                        // pallet copies.
+                        GameObject baseSeparator = PalletPrefab.transform.Find("Displays/Display Slot/Separators/Cube").gameObject;
+                        GameObject newSeparator = UnityEngine.GameObject.Instantiate(baseSeparator, separatorsTransform);
 
-                        Transform baseTransform = BaseSeparator.transform;
+                        Transform baseTransform = baseSeparator.transform;
                         Vector3 baseLocalPos = baseTransform.localPosition;
                         newSeparator.transform.localPosition = new Vector3(baseLocalPos.x, baseLocalPos.y + increasedHeight, baseLocalPos.z);
 

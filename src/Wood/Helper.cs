@@ -11,8 +11,8 @@ namespace SMS_PalletsDisplay.Wood
 {
     /// <summary>
     /// Static state shared by the pallet build. InstantiatePallet fills CurrentPallet,
-    /// PalletShader, BaseSeparator and InteractionZoneCanvas, which CreatePallet, HandleSeparators
-    /// and the Awake patch later read.
+    /// PalletShader, BaseSeparator and InteractionZoneCanvas, which CreatePallet and the Awake
+    /// patch later read. HandleSeparators clones the cube of PalletPrefab.
     /// </summary>
     public class Helper
     {
@@ -114,8 +114,8 @@ namespace SMS_PalletsDisplay.Wood
                     } //prev insta crash
 
                     palletStand.material.shader = PalletShader;
-                    // Reassigned on every call to the newest pallet's separator cube;
-                    // HandleSeparators clones from it.
+                    // Reassigned on every call to the newest pallet's separator cube, which
+                    // gets the cardboard material below.
                     BaseSeparator = CurrentPallet.transform.Find("Displays/Display Slot/Separators")
                         ?.Find("Cube")?.gameObject;
                     if (!BaseSeparator) { 
@@ -444,10 +444,11 @@ namespace SMS_PalletsDisplay.Wood
                             // scaleMultiplier 1 and 13 of 12 give 1 layer, so 0.2.
                             var moveHeight = palletProduct.MeshHeight * palletProduct.GridLayoutOnPallet.scaleMultiplier * exceededSeparatorCount;
                             // Parented under this slot's Separators, but the position is taken
-                            // from BaseSeparator, the newest pallet's cube, so the pallets must
-                            // share the same local layout.
-                            var newSeparator = UnityEngine.Object.Instantiate(BaseSeparator, separatorsTransform);
-                            var referenceTransform = BaseSeparator.transform;
+                            // from the cube of PalletPrefab, which lasts as long as the scene
+                            // and which every bought pallet copies.
+                            var baseSeparator = PalletPrefab.transform.Find("Displays/Display Slot/Separators/Cube").gameObject;
+                            var newSeparator = UnityEngine.Object.Instantiate(baseSeparator, separatorsTransform);
+                            var referenceTransform = baseSeparator.transform;
                             var referencePosition = referenceTransform.localPosition;
                             newSeparator.transform.localPosition = new Vector3(referencePosition.x, referencePosition.y + moveHeight, referencePosition.z);
                             newSeparator.SetActive(true);
