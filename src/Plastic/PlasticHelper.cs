@@ -468,11 +468,11 @@ namespace SMS_PalletsDisplay.Plastic
                     // Only the first product of a new layer adds a separator. For example, with 12
                     // per layer, counts 13 and 25 add one each. A jump from 12 straight to 14 adds
                     // none.
-                    if (productCount > gridSize && productCount % gridSize == 1)
+                    if (productCount > gridSize && (productCount - 1) % gridSize == 0)
                     {
                         // This is the number of full layers under the new product. For example, 25
                         // products with 12 per layer gives 2.
-                        int shouldStackSeparators = (int)Math.Floor((double)productCount / gridSize);
+                        int shouldStackSeparators = (int)Math.Floor((double)(productCount - 1) / gridSize);
                         // Each full layer raises the separator by one scaled product height. For
                         // example, height 0.3, scale 1 and 2 layers give a rise of 0.6.
                         float increasedHeight = palletProduct.MeshHeight * palletProduct.GridLayoutOnPallet.scaleMultiplier * shouldStackSeparators;

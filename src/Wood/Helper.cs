@@ -436,10 +436,10 @@ namespace SMS_PalletsDisplay.Wood
                         // True only for the first product of a new layer: with 12 per layer, 13
                         // and 25 qualify, while 12 does not. A layer size of zero makes the %
                         // throw.
-                        var overflow = productCount > amountOnPalletRow && productCount % amountOnPalletRow == 1;
+                        var overflow = productCount > amountOnPalletRow && (productCount - 1) % amountOnPalletRow == 0;
                         if (overflow)
                         {
-                            var exceededSeparatorCount = (int)Math.Floor(productCount / (double)amountOnPalletRow);
+                            var exceededSeparatorCount = (int)Math.Floor((productCount - 1) / (double)amountOnPalletRow);
                             // Offset above the base cube. For example, MeshHeight 0.2,
                             // scaleMultiplier 1 and 13 of 12 give 1 layer, so 0.2.
                             var moveHeight = palletProduct.MeshHeight * palletProduct.GridLayoutOnPallet.scaleMultiplier * exceededSeparatorCount;
