@@ -63,17 +63,20 @@ namespace PalletsDisplay.Tests
         public void WithMoreProductsThePalletProductsLoadRightAfterProductLicensesStart()
         {
             Game.StartInMainScene("MoreProducts");
+            SceneManager.LoadScene("Main Scene");
             Assert.Null(GameObject.Find("Pallet Product Manager"));
 
             Engine.Frame();
 
             Assert.Equal(new[] { 57, 75, 153 }, Singleton<PalletProductManager>.Instance.PalletProducts.Select(p => p.ProductSO.ID).OrderBy(i => i));
+            Assert.Single(Object.FindObjectsOfType<PalletProductManager>());
         }
 
         [Fact]
         public void EmployeeTrainingProgramFindsPalletSlotsAndTheirCapacity()
         {
             Game.StartInMainScene("EmployeeTrainingProgram");
+            SceneManager.LoadScene("Main Scene");
             var slot = Game.Slot(GameHost.BuyFurniture(1338));
             Game.Stock(slot, 75, 3);
 

@@ -16,7 +16,7 @@ namespace SMS_PalletsDisplay.Wood
         }
         /// <summary>
         /// Scene change handler that acts only on "Main Scene" and repeats each time that scene is
-        /// entered.
+        /// entered. The other plug-ins are patched on the first entry only.
         /// </summary>
         public static void Run(Scene oldScene, Scene newScene)
         {
@@ -25,6 +25,7 @@ namespace SMS_PalletsDisplay.Wood
                 Plugin.Logger.LogInfo("MainScene detected, initializing...");
                 Helper.Computer = GameObject.Find("Computer &&");
                 Helper.GameParent = GameObject.Find("---GAME---");
+                bool firstEntry = !Plugin.Instance._mainSceneLoaded;
                 Plugin.Instance._mainSceneLoaded = true;
 
                 // Helper.Bundle must already be loaded by WoodInt.Run. Otherwise this throws.
@@ -54,7 +55,7 @@ namespace SMS_PalletsDisplay.Wood
                 PlasticSetupPalletLocalization.Run();
                 SetupPalletLocalization.Run();
 
-                if (Chainloader.PluginInfos.ContainsKey("EmployeeTrainingProgram"))
+                if (firstEntry && Chainloader.PluginInfos.ContainsKey("EmployeeTrainingProgram"))
                 {
                     Plugin.Logger.LogInfo("Found EmployeeTrainingProgram");
                     Harmony.CreateAndPatchAll(typeof(ETPPatch), "SMS_PalletsDisplay");
@@ -65,7 +66,8 @@ namespace SMS_PalletsDisplay.Wood
                 if (Chainloader.PluginInfos.ContainsKey("MoreProducts"))
                 {
                     Plugin.Logger.LogInfo("Found MoreProducts");
-                    Harmony.CreateAndPatchAll(typeof(MoreProductPatch), "SMS_PalletsDisplay");
+                    if (firstEntry)
+                        Harmony.CreateAndPatchAll(typeof(MoreProductPatch), "SMS_PalletsDisplay");
                     Plugin.Logger.LogInfo("Patched MoreProducts");
                 }
                 else
