@@ -681,8 +681,8 @@ namespace SMS_PalletsDisplay
         }
         /// <summary>
         /// Because this is async void, the caller's try/catch only sees exceptions thrown before
-        /// the first await. The popup is hidden at once. After 500 ms it is looked up again by the
-        /// name "WaitPopup" and destroyed if it is still found.
+        /// the first await. The popup is hidden at once. After 500 ms that popup is destroyed if it
+        /// still exists.
         /// </summary>
         private static async void CloseWaitPopup()
         {
@@ -690,11 +690,11 @@ namespace SMS_PalletsDisplay
             {
                 Helper.Log($"Closing popup {Popup.name}, InstanceID: {Popup.GetInstanceID()}");
 
+                GameObject checkPopup = Popup;
                 Popup.SetActive(false);
 
                 await Task.Delay(500);
 
-                GameObject checkPopup = GameObject.Find("WaitPopup");
                 if (checkPopup != null)
                 {
                     Helper.Log($"Destroying popup...");
@@ -715,8 +715,6 @@ namespace SMS_PalletsDisplay
             // Restockers are fired whenever the wait popup opens. The reload in Update rehires
             // them just before closing it.
             FireAllRestockers.Instance.Run();
-            // The name "WaitPopup" must stay in step with the GameObject.Find lookup in
-            // CloseWaitPopup.
             Popup = new GameObject("WaitPopup");
             Helper.Log($"Popup created: {Popup.name}, InstanceID: {Popup.GetInstanceID()}");
 
