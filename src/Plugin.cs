@@ -272,9 +272,6 @@ namespace SMS_PalletsDisplay
                     continue;
                 if ((int)displaySlot.Display.DisplayType != Helper.FurnitureID)
                     continue;
-                // The saved counts are keyed by this instance ID, so a slot recreated with a new
-                // ID finds no entry.
-                int instanceID = displaySlot.GetInstanceID();
                 int productID = displaySlot.Data.FirstItemID;
                 if (productID == 0)
                 {
@@ -306,7 +303,8 @@ namespace SMS_PalletsDisplay
                     continue;
                 }
                 // A saved entry overrides the slot's current item ID with the ID recorded when it
-                // was emptied.
+                // was emptied. The saved counts are keyed by the slot's instance ID, so a slot
+                // recreated with a new ID finds no entry.
                 if (PlasticSettings.Instance.productCounts.ContainsKey(displaySlot.GetInstanceID()))
                 {
                     productID = PlasticSettings.Instance.productCounts[displaySlot.GetInstanceID()].ProductId;
@@ -318,26 +316,24 @@ namespace SMS_PalletsDisplay
                     continue;
                 }
 
-                // Without a saved entry both values stay 0, so nothing spawns and only the label
-                // is refreshed.
+                // Without a saved entry the count stays 0, so nothing spawns and only the label is
+                // refreshed.
                 int capturedProductCount = 0;
-                int capturedProductID = 0;
                 if (PlasticSettings.Instance.productCounts.ContainsKey(displaySlot.GetInstanceID()))
                 {
                     capturedProductCount = PlasticSettings.Instance.productCounts[displaySlot.GetInstanceID()].ProductCount;
-                    capturedProductID = PlasticSettings.Instance.productCounts[displaySlot.GetInstanceID()].ProductId;
                 }
 
                 // Stock above the pallet grid's capacity is refunded at the slot's current price.
                 // For example, 120 saved units on a 100-unit grid at 3.5 each spawn 100 units and
                 // refund 20 × 3.5 = 70.
                 int addToPallet = capturedProductCount;
-                double maxCapacity = matchingPallet.GridLayoutOnPallet.productCount;
+                int maxCapacity = matchingPallet.GridLayoutOnPallet.productCount;
                 if (addToPallet > maxCapacity)
                 {
-                    int refundCount = (int)(addToPallet - maxCapacity);
+                    int refundCount = addToPallet - maxCapacity;
                     PlasticAddToRefundList(refundList, productID, refundCount, displaySlot.m_CurrentPrice, displaySlot);
-                    addToPallet = (int)maxCapacity;
+                    addToPallet = maxCapacity;
                 }
 
                 // The spawned amount is added to the slot's existing count rather than replacing

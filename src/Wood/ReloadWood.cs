@@ -127,8 +127,6 @@ namespace SMS_PalletsDisplay.Wood
                 }
                 if (displaySlot.Display.Data.FurnitureID != Helper.FurnitureID) continue;
 
-                int displayID = displaySlot.GetInstanceID();
-
                 int productID = displaySlot.Data.FirstItemID;
                 if (productID == 0)
                 {
@@ -174,28 +172,25 @@ namespace SMS_PalletsDisplay.Wood
 
                         continue;
                     }
-                    int pureCount = 0;
-                    int count = 0;
+                    int savedCount = 0;
 
                     if (Settings.Instance.productCounts.ContainsKey(displaySlot.GetInstanceID()))
                     {
-                        pureCount = Settings.Instance.productCounts[displaySlot.GetInstanceID()].ProductCount;
-                        count = Settings.Instance.productCounts[displaySlot.GetInstanceID()].ProductId;
+                        savedCount = Settings.Instance.productCounts[displaySlot.GetInstanceID()].ProductCount;
                     }
 
-                    int itemsToAdd = 1;
-                    itemsToAdd = pureCount;
+                    int itemsToAdd = savedCount;
 
                     // The saved count is capped at the layout's productCount, and the surplus is
                     // refunded at the slot's current price. For example, 30 saved with a cap of 24
                     // refunds 6 and spawns 24.
-                    var maxPallet = palletProduct.GridLayoutOnPallet.productCount;
+                    var maxProductCount = palletProduct.GridLayoutOnPallet.productCount;
 
-                    if (itemsToAdd > maxPallet)
+                    if (itemsToAdd > maxProductCount)
                     {
-                        int excessItems = (int)(itemsToAdd - maxPallet);
+                        int excessItems = itemsToAdd - maxProductCount;
                         AddToRefundList(refundList, productID, excessItems, displaySlot.m_CurrentPrice, displaySlot);
-                        itemsToAdd = (int)maxPallet;
+                        itemsToAdd = maxProductCount;
                     }
 
                     displaySlot.Data.FirstItemCount += itemsToAdd;
