@@ -247,12 +247,12 @@ namespace SMS_PalletsDisplay
         public void PlasticReloadAllProductsUsingPatches2()
         {
             // Only objects named exactly "Pallet" are visited in this pass.
-            List<GameObject> existingPallets1 = new List<GameObject>(
+            List<GameObject> existingPallets = new List<GameObject>(
     UnityEngine.Object.FindObjectsOfType<GameObject>().Where(obj => obj.name == "Pallet")
     );
 
             List<PlasticRefundEntry> refundList = new List<PlasticRefundEntry>();
-            foreach (GameObject pallet in existingPallets1)
+            foreach (GameObject pallet in existingPallets)
             {
 
                 if (pallet == null)
@@ -649,8 +649,7 @@ namespace SMS_PalletsDisplay
         {
             // A Unity object converts to false once it is missing or destroyed. The body therefore
             // runs only while the IDManager singleton exists.
-            bool isPalletProductManagerDestroyed = MyBox.Singleton<IDManager>.Instance;
-            if (isPalletProductManagerDestroyed)
+            if (MyBox.Singleton<IDManager>.Instance)
             {
                 var managerObject = GameObject.Find("---MANAGERS---");
                 if (managerObject != null)
@@ -658,8 +657,7 @@ namespace SMS_PalletsDisplay
                     var palletProductManager = managerObject.transform.Find("Pallet Product Manager");
                     if (palletProductManager != null)
                     {
-                        GameObject dynamicDisplaySlot = palletProductManager.gameObject;
-                        UnityEngine.Object.Destroy(dynamicDisplaySlot);
+                        UnityEngine.Object.Destroy(palletProductManager.gameObject);
                         PlasticHelper.Log("Completed DestroyPalletProducts", "Msg");
                     }
                     else

@@ -472,10 +472,10 @@ namespace SMS_PalletsDisplay.Plastic
                     {
                         // This is the number of full layers under the new product. For example, 25
                         // products with 12 per layer gives 2.
-                        int shouldStackSeparators = (int)Math.Floor((double)(productCount - 1) / gridSize);
+                        int exceededSeparatorCount = (int)Math.Floor((double)(productCount - 1) / gridSize);
                         // Each full layer raises the separator by one scaled product height. For
                         // example, height 0.3, scale 1 and 2 layers give a rise of 0.6.
-                        float increasedHeight = palletProduct.MeshHeight * palletProduct.GridLayoutOnPallet.scaleMultiplier * shouldStackSeparators;
+                        float increasedHeight = palletProduct.MeshHeight * palletProduct.GridLayoutOnPallet.scaleMultiplier * exceededSeparatorCount;
 
                         // The clone is placed relative to the local position of the cube of
                         // PalletPrefab, which lasts as long as the scene and which every bought

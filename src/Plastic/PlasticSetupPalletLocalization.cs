@@ -77,22 +77,22 @@ namespace SMS_PalletsDisplay.Plastic
             PlasticHelper.Log("Completed CreatePalletDisplaySO foreach");
             PlasticHelper.Log("80% CreatePalletDisplaySO");
             
-            DisplaySO satchelSO = ScriptableObject.CreateInstance<DisplaySO>();
-            satchelSO.ID = PlasticHelper.FurnitureID;
+            DisplaySO palletDisplaySO = ScriptableObject.CreateInstance<DisplaySO>();
+            palletDisplaySO.ID = PlasticHelper.FurnitureID;
             // The cost comes from the plugin's plastic pallet configuration entry.
-            satchelSO.Cost = Plugin.Instance.CostPlastic.Value;
-            satchelSO.BoxSize = BoxSize.LShapeWings;
-            satchelSO.DisplayType = (DisplayType)FurnitureID;
-            satchelSO.FurniturePrefab = PlasticHelper.PalletPrefab;
-            satchelSO.FurnitureIcon = PlasticHelper.PalletIcon;
-            satchelSO.AtlasIndex = 1;
-            satchelSO.DisplaySubType = DisplaySubType.NoSubType;
-            satchelSO.IsMainFurniture = true;
+            palletDisplaySO.Cost = Plugin.Instance.CostPlastic.Value;
+            palletDisplaySO.BoxSize = BoxSize.LShapeWings;
+            palletDisplaySO.DisplayType = (DisplayType)FurnitureID;
+            palletDisplaySO.FurniturePrefab = PlasticHelper.PalletPrefab;
+            palletDisplaySO.FurnitureIcon = PlasticHelper.PalletIcon;
+            palletDisplaySO.AtlasIndex = 1;
+            palletDisplaySO.DisplaySubType = DisplaySubType.NoSubType;
+            palletDisplaySO.IsMainFurniture = true;
             // This produces a name such as "1338_Pallet_Shelf_Single".
-            satchelSO.name = $"{PlasticHelper.FurnitureID}_Pallet_Shelf_Single";
+            palletDisplaySO.name = $"{PlasticHelper.FurnitureID}_Pallet_Shelf_Single";
 
             PlasticHelper.Log("Completed CreatePalletDisplaySO");
-            return satchelSO;
+            return palletDisplaySO;
         }
     }
 }

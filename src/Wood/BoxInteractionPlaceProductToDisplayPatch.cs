@@ -38,16 +38,16 @@ namespace SMS_PalletsDisplay.Wood
             mLastPlaceTimeField.SetValue(__instance, m_lastPlaceTime);
 
             // Get the product pallet info with a null check
-            PalletProduct productPallet = Singleton<PalletProductManager>.Instance.PalletProducts.FirstOrDefault(
+            PalletProduct palletProduct = Singleton<PalletProductManager>.Instance.PalletProducts.FirstOrDefault(
                 pp => pp.ProductSO.ID == m_Box.Product.ID);
             // Products without a pallet entry use the game's own placement rules.
-            if (productPallet == null)
+            if (palletProduct == null)
             {
                 return true;
             }
 
             // Check for display type mismatch
-            if (m_Box.Product.ProductDisplayType != m_CurrentDisplaySlot.Display.DisplayType && m_CurrentDisplaySlot.Display.DisplayType != productPallet.ProductSO.ProductDisplayType)
+            if (m_Box.Product.ProductDisplayType != m_CurrentDisplaySlot.Display.DisplayType && m_CurrentDisplaySlot.Display.DisplayType != palletProduct.ProductSO.ProductDisplayType)
             {
                 // A warning is raised only when the slot type differs from both the box product's
                 // display type and the pallet product's.

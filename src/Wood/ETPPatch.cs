@@ -23,9 +23,9 @@ namespace SMS_PalletsDisplay.Wood
             public int GetProductCountOfGridLayout(DisplaySlot displaySlot)
             {
                 // First throws if no pallet product matches the slot's first item ID.
-                PalletProduct pallet = Singleton<PalletProductManager>.Instance.PalletProducts.First(
+                PalletProduct palletProduct = Singleton<PalletProductManager>.Instance.PalletProducts.First(
                     pp => pp.ProductSO.ID == displaySlot.Data.FirstItemID);
-                return pallet.GridLayoutOnPallet.productCount;
+                return palletProduct.GridLayoutOnPallet.productCount;
             }
         }
     }

@@ -55,7 +55,7 @@ namespace SMS_PalletsDisplay.Wood
                     Helper.Log("[Step 4] Configuring rendering settings in IPlacingMode...", "Msg");
                     // These two fields are looked up on IPlacingMode because GetField on a derived
                     // type does not return private fields declared in a base class.
-                    Type ipm = typeof(IPlacingMode);
+                    Type iPlacingModeType = typeof(IPlacingMode);
                     var visuals = Helper.CurrentPallet.transform.Find("Visuals");
                     // An early return here leaves the step 3 fields already assigned.
                     if (visuals == null) { Helper.Log("[Error] 'Visuals' object not found under CurrentPallet!", "Err"); return; }
@@ -66,8 +66,8 @@ namespace SMS_PalletsDisplay.Wood
                     var palletRenderer = palletObj.GetComponent<MeshRenderer>();
                     if (palletRenderer == null) { Helper.Log("[Error] MeshRenderer not found on 'Pallet_01'!", "Err"); return; }
 
-                    SetField(ipm, __instance, "m_Renderers", new MeshRenderer[] { palletRenderer });
-                    SetField(ipm, __instance, "m_ExcludeTag", new List<string>());
+                    SetField(iPlacingModeType, __instance, "m_Renderers", new MeshRenderer[] { palletRenderer });
+                    SetField(iPlacingModeType, __instance, "m_ExcludeTag", new List<string>());
 
                     Helper.Log("[Step 5] Successfully completed placing mode modifications.", "Msg");
                 }

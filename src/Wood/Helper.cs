@@ -77,8 +77,8 @@ namespace SMS_PalletsDisplay.Wood
                     CurrentPallet.SetActive(true);
                     CurrentPallet.name = $"Pallet";
 
-                    var mr = CurrentPallet.transform.Find("Visuals/Pallet_01")?.GetComponent<MeshRenderer>();
-                    if (!mr) { 
+                    var palletMeshRenderer = CurrentPallet.transform.Find("Visuals/Pallet_01")?.GetComponent<MeshRenderer>();
+                    if (!palletMeshRenderer) { 
                         Debug.LogError("MeshRenderer for Pallet_01 not found");
                         return null;
                     } // prev insta crash
@@ -92,7 +92,7 @@ namespace SMS_PalletsDisplay.Wood
                     //prev insta crash
                   
 
-                    var palletMat = mr.material; //material assigning
+                    var palletMat = palletMeshRenderer.material; //material assigning
                     if (palletMat == null) { // cant insta crash null shit
                         Debug.LogError("Pallet material is null");
                         return null;
@@ -126,14 +126,14 @@ namespace SMS_PalletsDisplay.Wood
                     // PalletCardboardMaterial and PalletDefaultMaterial are shared objects changed
                     // on every call. They must be loaded before the first pallet is built.
                     PalletCardboardMaterial.shader = computerDesk.material.shader;
-                    var bs = BaseSeparator.GetComponent<MeshRenderer>();
-                    if (!bs) { 
+                    var separatorMeshRenderer = BaseSeparator.GetComponent<MeshRenderer>();
+                    if (!separatorMeshRenderer) { 
                         Debug.LogError("MeshRenderer for BaseSeparator not found");
                         return null;
                     } //prev insta crash
 
-                    bs.material = PalletCardboardMaterial;
-                    bs.material.mainTexture = CardboardTexture;
+                    separatorMeshRenderer.material = PalletCardboardMaterial;
+                    separatorMeshRenderer.material.mainTexture = CardboardTexture;
                 
 
                 
@@ -282,8 +282,8 @@ namespace SMS_PalletsDisplay.Wood
             labelVisualsCube.material.shader = Helper.PalletShader;
             Log("GAMEAROO");
             var label = labelGo.AddComponent<Label>();
-            var highlightable2 = labelGo.AddComponent<Highlightable>();
-            highlightable2.RenderersToHighlight.Add(labelVisualsCube);
+            var labelVisualsHighlightable = labelGo.AddComponent<Highlightable>();
+            labelVisualsHighlightable.RenderersToHighlight.Add(labelVisualsCube);
             Log("Label and Highlightable components added to labelGo");
             var labelType = typeof(Label);
             var productIconImageField =
@@ -374,8 +374,8 @@ namespace SMS_PalletsDisplay.Wood
             priceTagGo.transform.Find("Visuals/Cube").GetComponent<MeshRenderer>().material.shader =
                 Helper.PalletShader;
             var priceTag = priceTagGo.AddComponent<PriceTag>();
-            var highlightable3 = priceTagGo.AddComponent<Highlightable>();
-            highlightable3.RenderersToHighlight.Add(priceTagGo.transform.Find("Visuals/Cube")
+            var priceTagVisualsHighlightable = priceTagGo.AddComponent<Highlightable>();
+            priceTagVisualsHighlightable.RenderersToHighlight.Add(priceTagGo.transform.Find("Visuals/Cube")
                 .GetComponent<MeshRenderer>());
             var priceTagType = typeof(PriceTag);
             var priceTextField =

@@ -141,16 +141,16 @@ namespace SMS_PalletsDisplay.Wood
                     // If a backing field is not found, that value stays unchanged and nothing is
                     // logged. Zeroing both first means RemoveAllProducts saves 0/0 for this slot
                     // and files any leftover objects under product ID 0.
-                    var field = displaySlot.Data.GetType().GetField("<FirstItemID>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (field != null)
+                    var firstItemIDField = displaySlot.Data.GetType().GetField("<FirstItemID>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (firstItemIDField != null)
                     {
-                        field.SetValue(displaySlot.Data, 0);
+                        firstItemIDField.SetValue(displaySlot.Data, 0);
                         Helper.Log("FirstItemID reset.", "Msg");
                     }
-                    var field2 = displaySlot.Data.GetType().GetField("<FirstItemCount>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (field2 != null)
+                    var firstItemCountField = displaySlot.Data.GetType().GetField("<FirstItemCount>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (firstItemCountField != null)
                     {
-                        field2.SetValue(displaySlot.Data, 0);
+                        firstItemCountField.SetValue(displaySlot.Data, 0);
                         Helper.Log("FirstItemCount reset.", "Msg");
                     }
                     
@@ -313,7 +313,7 @@ namespace SMS_PalletsDisplay.Wood
             int productID = displaySlot.Data.FirstItemID;
             int displayID = displaySlot.GetInstanceID();
             int productCount = displaySlot.Data.FirstItemCount;
-            float price2 = displaySlot.m_CurrentPrice;
+            float productPrice = displaySlot.m_CurrentPrice;
 
 
             Settings.Instance.productCounts[displayID] = new Settings.PalletList(displayID, productID, productCount);
@@ -327,7 +327,7 @@ namespace SMS_PalletsDisplay.Wood
                 Product product = displaySlot.TakeProductFromDisplay();
                 if (product != null)
                 {
-                    AddToRefundList(refundList, productID, 1, price2, displaySlot);
+                    AddToRefundList(refundList, productID, 1, productPrice, displaySlot);
                     Destroy(product.gameObject);
                 }
                 else
@@ -346,7 +346,7 @@ namespace SMS_PalletsDisplay.Wood
                 {
                     foreach (var product in productList)
                     {
-                        AddToRefundList(refundList, productID, 1, price2, displaySlot);
+                        AddToRefundList(refundList, productID, 1, productPrice, displaySlot);
                         Destroy(product.gameObject);
                     }
                     productList.Clear();
@@ -523,9 +523,7 @@ namespace SMS_PalletsDisplay.Wood
                     Transform child = managersObject.transform.Find("Pallet Product Manager");
                     if (child != null)
                     {
-                        GameObject childToDestroy = child.gameObject;
-
-                        Destroy(childToDestroy);
+                        Destroy(child.gameObject);
 
                         Helper.Log("Completed DestroyPalletProducts", "Msg");
                     }

@@ -58,9 +58,9 @@ namespace SMS_PalletsDisplay.Wood
             }
 
             // Find the corresponding PalletProduct using its ProductSO.ID.
-            var pProduct = Singleton<PalletProductManager>.Instance.PalletProducts
+            var palletProduct = Singleton<PalletProductManager>.Instance.PalletProducts
                 .FirstOrDefault(pp => pp.ProductSO.ID == displaySlot.Data.FirstItemID);
-            if (pProduct == null)
+            if (palletProduct == null)
             {
                 // A product with no pallet entry is not restocked by anyone.
                 Helper.Log("PalletProduct not found.", "Msg");
@@ -69,11 +69,11 @@ namespace SMS_PalletsDisplay.Wood
             }
 
             // Determine the maximum count for the product.
-            double maxProductCount = pProduct.GridLayoutOnPallet.productCount;
+            double maxProductCount = palletProduct.GridLayoutOnPallet.productCount;
             // Example: a grid productCount of 24 with 20 on the slot needs restocking; at 24 it
             // does not.
             double currentProductCount = displaySlot.Data.FirstItemCount;
-            Helper.Log($"Pallet Product ID: {pProduct.ProductSO.ID}", "Msg");
+            Helper.Log($"Pallet Product ID: {palletProduct.ProductSO.ID}", "Msg");
             Helper.Log($"Max Product Count: {maxProductCount}", "Msg");
             Helper.Log($"Current Item Count: {currentProductCount}", "Msg");
             bool needsRestock = currentProductCount < maxProductCount;
@@ -81,7 +81,7 @@ namespace SMS_PalletsDisplay.Wood
 
             if (needsRestock)
             {
-                int productId = pProduct.ProductSO.ID;
+                int productId = palletProduct.ProductSO.ID;
                 // If already assigned to a different restocker that still exists, skip this product.
                 if (_restockingProducts.ContainsKey(productId) && _restockingProducts[productId] != __instance && _restockingProducts[productId] != null)
                 {
@@ -97,7 +97,7 @@ namespace SMS_PalletsDisplay.Wood
             else
             {
                 // If the product no longer needs restocking and it's claimed by this restocker, release it.
-                int productId = pProduct.ProductSO.ID;
+                int productId = palletProduct.ProductSO.ID;
                 // Only the claiming restocker releases here; a destroyed owner's claim is taken
                 // over above.
                 if (_restockingProducts.ContainsKey(productId) && _restockingProducts[productId] == __instance)

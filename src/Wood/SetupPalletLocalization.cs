@@ -38,18 +38,18 @@ namespace SMS_PalletsDisplay.Wood
             m_LocalizedFurnitureNamesField.SetValue(Singleton<LocalizationManager>.Instance, m_LocalizedFurnitureNames);
 
             //Get Localized Keys
-            LocalizationEntry le = new LocalizationEntry();
+            LocalizationEntry localizationEntry = new LocalizationEntry();
             // These keys must match the "_pallet" entries added in CreatePalletDisplaySO.
-            le.TableCollection = "Display Type";
-            le.TableEntry = "_pallet";
+            localizationEntry.TableCollection = "Display Type";
+            localizationEntry.TableEntry = "_pallet";
 
             //Set Localized Furniture Name
-            DisplayTypeEntry dte = new DisplayTypeEntry()
+            DisplayTypeEntry palletEntry = new DisplayTypeEntry()
             {
                 DisplayType = (DisplayType)Helper.FurnitureID,
-                LocalizationEntry = le
+                LocalizationEntry = localizationEntry
             };
-            displayTypeList.Add(dte);
+            displayTypeList.Add(palletEntry);
             m_DisplayTypeLocalizationsField.SetValue(Singleton<LocalizationManager>.Instance, displayTypeList.ToArray());
 
             //Create Pallet DisplaySO
