@@ -165,8 +165,8 @@ namespace SMS_PalletsDisplay
                     // The pauses are fixed lengths and are not tied to any completion signal from
                     // the first pass.
                     await Task.Delay(5000);
-                    ReloadWood.Instance.ReloadAllProductsUsingPatches2();
-                    PlasticReloadAllProductsUsingPatches2();
+                    ReloadWood.Instance.RefillAllProductsUsingPatches();
+                    PlasticRefillAllProductsUsingPatches();
                     await Task.Delay(3000);
                     RehireRestockers.Instance.Run();
                     try 
@@ -244,7 +244,7 @@ namespace SMS_PalletsDisplay
             Logger.LogInfo("Reloading scene...");
             PlasticHelper.Log("Finished reloading all products.");
         }
-        public void PlasticReloadAllProductsUsingPatches2()
+        public void PlasticRefillAllProductsUsingPatches()
         {
             // Only objects named exactly "Pallet" are visited in this pass.
             List<GameObject> existingPallets = new List<GameObject>(
@@ -346,7 +346,7 @@ namespace SMS_PalletsDisplay
             }
             // Unlike PlasticProcessRefunds, this pays back every entry without checking the
             // product list, because these entries are capacity overflow.
-            PlasticProcessRefunds2(refundList);
+            PlasticProcessSurplusRefunds(refundList);
             // Saved counts are cleared after every pallet has been visited. Entries for slots not
             // reached in this pass are dropped, and the next reload starts empty.
             PlasticSettings.Instance.productCounts.Clear();
@@ -586,7 +586,7 @@ namespace SMS_PalletsDisplay
                 totalRefund = 0f;
             }
         }
-        private void PlasticProcessRefunds2(List<PlasticRefundEntry> refundList)
+        private void PlasticProcessSurplusRefunds(List<PlasticRefundEntry> refundList)
         {
             float totalRefund = 0f;
 

@@ -52,7 +52,7 @@ namespace SMS_PalletsDisplay.Wood
         /// <summary>
         /// Clearing pass. Only slots whose product is in PalletProductsPre are emptied, so an empty
         /// PalletProductsPre clears nothing. RemoveAllProducts saves each slot's count before
-        /// clearing it, for ReloadAllProductsUsingPatches2.
+        /// clearing it, for RefillAllProductsUsingPatches.
         /// </summary>
         public void ReloadAllProductsUsingPatches()
         {
@@ -102,7 +102,7 @@ namespace SMS_PalletsDisplay.Wood
         /// Refill pass. Matching is by exact object name, so a name such as "Pallet(Clone)" is not
         /// picked up.
         /// </summary>
-        public void ReloadAllProductsUsingPatches2()
+        public void RefillAllProductsUsingPatches()
         {
             var pallets = new List<GameObject>(FindObjectsOfType<GameObject>().Where(obj => obj.name == "Pallet"));
             List<RefundEntry> refundList = new List<RefundEntry>(); // Store all products that need refunds
@@ -204,7 +204,7 @@ namespace SMS_PalletsDisplay.Wood
 
             // All surplus refunds are paid once, together. The saved counts are then cleared, so a
             // second call needs a new clearing pass first.
-            ProcessRefunds2(refundList);
+            ProcessSurplusRefunds(refundList);
             Settings.Instance.productCounts.Clear();
             Helper.Log("Finished adding 100 products to all pallets.", "Msg");
         }
@@ -437,7 +437,7 @@ namespace SMS_PalletsDisplay.Wood
         /// Pays every entry without checking configuration; it is used for surplus above the pallet
         /// capacity. For example, 6 items at 2.5 gives 15.
         /// </summary>
-        private void ProcessRefunds2(List<RefundEntry> refundList)
+        private void ProcessSurplusRefunds(List<RefundEntry> refundList)
         {
             float totalRefund = 0f;
 
