@@ -100,7 +100,7 @@ namespace SMS_PalletsDisplay.Wood
             palletDisplaySO.AtlasIndex = 1;
             palletDisplaySO.DisplaySubType = DisplaySubType.Standard;
             palletDisplaySO.IsMainFurniture = true;
-            palletDisplaySO.name = "1337_Pallet_Shelf_Single";
+            palletDisplaySO.name = $"{Helper.FurnitureID}_Pallet_Shelf_Single";
 
             Helper.Log("Completed CreatePalletDisplaySO", "Msg");
             return palletDisplaySO;
