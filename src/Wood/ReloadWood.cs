@@ -210,7 +210,7 @@ namespace SMS_PalletsDisplay.Wood
         }
 
 
-        // Step 1: Find an existing product in the DisplaySlot (or stop if none exist)
+        // Find an existing product in the DisplaySlot (or stop if none exist)
         private Product GetExistingProduct(DisplaySlot displaySlot)
         {
 
@@ -227,7 +227,7 @@ namespace SMS_PalletsDisplay.Wood
             return null;
         }
 
-        // Step 2: Ensure product is placed correctly on pallet
+        // Ensure product is placed correctly on pallet
         private void ApplyCorrectPositioning(DisplaySlot displaySlot, Product product, GridLayout3D.GridLayout gridLayout, int index)
         {
             if (displaySlot.Display.Data.FurnitureID != Helper.FurnitureID) return;
@@ -248,7 +248,7 @@ namespace SMS_PalletsDisplay.Wood
 
             Helper.Log($"Product {product.name} repositioned to {correctPosition}", "Msg");
         }
-        // Step 3: Update separators and ensure they work with products
+        // Update separators and ensure they work with products
         private void UpdateProductPositions(DisplaySlot displaySlot, PalletProduct palletProduct)
         {
             if (displaySlot.Display.Data.FurnitureID != Helper.FurnitureID) return;
@@ -264,7 +264,7 @@ namespace SMS_PalletsDisplay.Wood
             Helper.Log($"Updated product positions for DisplaySlot {displaySlot.Data.FirstItemID}.", "Msg");
         }
 
-        // Step 4: Ensure product labels update correctly
+        // Ensure product labels update correctly
         private void UpdateLabel(DisplaySlot displaySlot)
         {
             if (displaySlot.Display.Data.FurnitureID != Helper.FurnitureID) return;
