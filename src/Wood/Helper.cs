@@ -44,7 +44,7 @@ namespace SMS_PalletsDisplay.Wood
         /// </summary>
         public static int FurnitureID => 1337;
 
-        // New static boolean flag
+        // Set while CreatePallet builds a pallet; the FurniturePlacingMode Awake prefix reads it.
         public static bool CreatingPallet { get; set; } = false;
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace SMS_PalletsDisplay.Wood
             // Must be set before AddComponent<FurniturePlacingMode>. The pallet is active, so
             // Unity runs Awake inside that call, and the prefix reads the flag there. If creation
             // stops earlier, the flag stays set for the next FurniturePlacingMode Awake.
-            CreatingPallet = true;  // Set flag at the beginning
+            CreatingPallet = true;
 
             var pallet = InstantiatePallet(position, rotation);
             if (!pallet) { 
