@@ -44,7 +44,7 @@ namespace SMS_PalletsDisplay.Wood
         /// </summary>
         public static int FurnitureID => 1337;
 
-        // Set while CreatePallet builds a pallet; the FurniturePlacingMode Awake prefix reads it.
+        // Raised by CreatePallet; the FurniturePlacingMode Awake prefix reads and clears it.
         public static bool CreatingPallet { get; set; } = false;
 
         /// <summary>
